@@ -1,5 +1,7 @@
 using System;
+using System.Drawing;
 using System.Threading;
+using System.Windows.Threading;
 using HipEye;
 using Xunit;
 
@@ -13,6 +15,32 @@ namespace HipEye2.Tests
         public StreamTests(DeviceFixture device)
         {
             _device = device;
+        }
+
+        [Fact]
+        public void HipCameraShowsTheRequestedStreamAndSwitchesResolution()
+        {
+            // Under Mono the hand-over to the window fails inside HipCamera; its Image holds the frame.
+            HipCamera camera = new HipCamera(image => { }, Dispatcher.CurrentDispatcher, new Credentials(DeviceFixture.User, DeviceFixture.Password));
+            try
+            {
+                camera.UpdateStream(_device.Uri, "t0k", new CameraResolution(320, 240, 5), true, null);
+                Assert.True(DeviceFixture.WaitFor(() => camera.Image != null && camera.Image.Size == new Size(320, 240)));
+                Assert.Contains("/api/camera/snapshot?width=320&height=240&fps=5&source=external&tok=t0k user", _device.Log);
+
+                camera.UpdateStreamResolution(new CameraResolution(160, 120, 5));
+                Assert.True(DeviceFixture.WaitFor(() => camera.Image.Size == new Size(160, 120)));
+                Assert.Contains("/api/camera/snapshot?width=160&height=120&fps=5&source=external&tok=t0k user", _device.Log);
+            }
+            finally
+            {
+                camera.StopReceive();
+            }
+
+            Thread.Sleep(300);
+            Image last = camera.Image;
+            Thread.Sleep(1000);
+            Assert.Same(last, camera.Image);
         }
 
         [Fact]
