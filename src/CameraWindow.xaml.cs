@@ -306,10 +306,10 @@ namespace HipEye2
             callInfoLabel.FontSize = 20;
             callInfoLabel.BorderBrush = new SolidColorBrush(Colors.Yellow);
             callInfoLabel.BorderThickness = new Thickness(3);
-            // The banner is sized to the image as currently rendered, so it does not follow later
+            // The banner is sized to the image frame as currently set, so it does not follow later
             // zoom or resolution changes.
-            callInfoLabel.Width = CameraWindow_Image.ActualWidth;
-            callInfoLabel.Height = CameraWindow_Image.ActualHeight;
+            callInfoLabel.Width = CameraWindow_ImageFrame.Width;
+            callInfoLabel.Height = CameraWindow_ImageFrame.Height;
 
             CameraWindow_ImageFrame.Children.Add(callInfoLabel);
         }
