@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Text;
@@ -37,8 +38,9 @@ namespace HipEye2
 		private bool _extCamera;
 		private Credentials _credentials;
 		
-		// Used to monitor received data and raise alerts
-		static Dictionary<string,DateTime> __connMonitorDictionary = new Dictionary<string,DateTime>();
+		// Used to monitor received data and raise alerts; reader threads write it while timer
+		// threads read it.
+		static ConcurrentDictionary<string,DateTime> __connMonitorDictionary = new ConcurrentDictionary<string,DateTime>();
 		private Timer _connMonitorTimer;
 
 		public Image Image { get { return image; } }
@@ -71,8 +73,11 @@ namespace HipEye2
 
         private void DataReady(object sender, AsyncWebReaderDataReadyEventArgs e)
         {
-			// Any chunk, even one that is not a frame, counts as activity for the monitor.
-			__connMonitorDictionary[_uri.Host] = DateTime.Now;
+			// Any chunk, even one that is not a frame, counts as activity for the monitor. StopReceive
+			// may clear _uri while a chunk is in flight, so it is read once.
+			System.Uri uri = _uri;
+			if(uri != null)
+				__connMonitorDictionary[uri.Host] = DateTime.Now;
 
             // Offset 0 marks a new response, so the parser is rebuilt per connection and stale
             // boundary state is dropped.
@@ -200,6 +205,9 @@ namespace HipEye2
 
 		private void StartReceive(System.Uri uri)
 		{
+			// The host is registered before any data comes, so a device that never answers is
+			// still reconnected by the monitor.
+			__connMonitorDictionary.TryAdd(uri.Host, DateTime.Now);
 			_asyncWebReader.Start(uri, _credentials.Username, _credentials.Password);
 		}
 
@@ -225,8 +233,9 @@ namespace HipEye2
 
 			// Indicate that there's trouble, maybe the connection to the remote device has crashed
 			StringBuilder sb = new StringBuilder("Connection to the remote device failed.\r\n");
-			if(_uri != null)
-				sb.AppendFormat("Device address: {0}:{1}\r\n", _uri.Host, _uri.Port);
+			System.Uri uri = _uri;
+			if(uri != null)
+				sb.AppendFormat("Device address: {0}:{1}\r\n", uri.Host, uri.Port);
 			sb.Append("Trying to reconnect...");
 
 			using(Graphics gr = Graphics.FromImage(bitmap))
@@ -249,14 +258,17 @@ namespace HipEye2
 			hipCamera._connMonitorTimer.Dispose();
 			hipCamera._connMonitorTimer = new Timer(OnConnMonitorTimer, hipCamera, CONN_MONITOR_TICK, System.Threading.Timeout.Infinite);
 
+			// StopReceive may clear _uri on another thread during the check, so it is read once.
+			System.Uri uri = hipCamera._uri;
+
 			// This is the current device
-			if(hipCamera._uri != null)
+			if(uri != null)
 			{
 				// And it is registered in the dictionary
-				if(__connMonitorDictionary.ContainsKey(hipCamera._uri.Host))
+				if(__connMonitorDictionary.ContainsKey(uri.Host))
 				{
 					// Elapsed time is bigger than timeout?
-					if(DateTime.Now.Subtract(__connMonitorDictionary[hipCamera._uri.Host]).TotalMilliseconds > CONN_MONITOR_TIMEOUT)
+					if(DateTime.Now.Subtract(__connMonitorDictionary[uri.Host]).TotalMilliseconds > CONN_MONITOR_TIMEOUT)
 					{
 						// The timestamp is not reset, so a reconnect that gets no data repeats the
 						// notice and reconnect on every tick.
