@@ -179,17 +179,21 @@ namespace HipEye2
             {
                 cameraWindow.WindowStyle = WindowStyle.None;
                 // The window centre picks which monitor to fill, so on a multi-monitor setup full
-                // screen uses the screen the window is mostly on.
-                Point pnt = this.PointToScreen(new Point(cameraWindow.Width / 2, cameraWindow.Height / 2));
+                // screen uses the screen the window is mostly on. Width and Height are not set
+                // while SizeToContent sizes the window, so the actual size gives the centre.
+                Point pnt = this.PointToScreen(new Point(cameraWindow.ActualWidth / 2, cameraWindow.ActualHeight / 2));
                 // the current screen
                 Screen scr = Screen.FromPoint(new System.Drawing.Point((int)pnt.X, (int)pnt.Y));
+                // WorkingArea is in device pixels; the transform's inverse turns it into WPF
+                // units, as in SetWindowPosition.
+                Matrix m = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
 
-                Canvas.SetLeft(cameraWindow, scr.WorkingArea.Left);
-                Canvas.SetTop(cameraWindow, scr.WorkingArea.Top);
-                CameraWindow_ImageFrame.Width = scr.WorkingArea.Width;
+                Left = scr.WorkingArea.Left / m.M11;
+                Top = scr.WorkingArea.Top / m.M22;
+                CameraWindow_ImageFrame.Width = scr.WorkingArea.Width / m.M11;
                 // The button row stays visible below the image, so its height is taken off the
                 // working area.
-                CameraWindow_ImageFrame.Height = scr.WorkingArea.Height - Row_ButtonPanel.ActualHeight;
+                CameraWindow_ImageFrame.Height = scr.WorkingArea.Height / m.M22 - Row_ButtonPanel.ActualHeight;
             }
             else
             {
@@ -257,6 +261,8 @@ namespace HipEye2
         {
             hipCamera.StopReceive();
             bwSendRequest.Dispose();
+            // A camera toggle still waiting for the worker must not reconnect the closed window.
+            _changingCamera = false;
 
             // This also unchecks the window's tray menu entry, through ActiveWindows.CheckItem.
             ActiveWindows.RemoveWindow(_windowId);
@@ -321,8 +327,9 @@ namespace HipEye2
 
         private void MenuItemCopyToClipboard_Click(object sender, RoutedEventArgs e)
         {
-            // This throws if no frame has arrived yet, because the Source is still null.
-            Clipboard.SetImage((BitmapSource)CameraWindow_Image.Source);
+            // Before the first frame the Source is still null, and there is nothing to copy.
+            if(CameraWindow_Image.Source != null)
+                Clipboard.SetImage((BitmapSource)CameraWindow_Image.Source);
         }
 
         private void MenuItemCloseWindow_Click(object sender, RoutedEventArgs e)
