@@ -539,6 +539,13 @@ namespace HipEye2
         {
             if(_settings.monitoringIsMaximazed)
                 this.WindowState = System.Windows.WindowState.Maximized;
+            else
+            {
+                // Initialize gave the saved grid size to the whole window, frame included, while
+                // the slot size is saved from the grid: the frame is added so the grid gets it.
+                this.Width += this.Width - MonitoringWindow_Grid.ActualWidth;
+                this.Height += this.Height - MonitoringWindow_Grid.ActualHeight;
+            }
         }
 
         private void MonitoringWindow_Grid_SizeChanged(object sender, SizeChangedEventArgs e)
