@@ -120,10 +120,14 @@ namespace HipEye2
 			imageExtCamera3.Source = icon_extcamera;
 			imageExtCamera4.Source = icon_extcamera;
 			
-			comboboxButton1Image.SelectedIndex = settings.buttonSettings[0]._icon;
-			comboboxButton2Image.SelectedIndex = settings.buttonSettings[1]._icon;
-			comboboxButton3Image.SelectedIndex = settings.buttonSettings[2]._icon;
-			comboboxButton4Image.SelectedIndex = settings.buttonSettings[3]._icon;
+			// The icons, too, are loaded only when the four button entries exist.
+			if ((settings.buttonSettings != null) && (settings.buttonSettings.Length >= 4))
+			{
+				comboboxButton1Image.SelectedIndex = settings.buttonSettings[0]._icon;
+				comboboxButton2Image.SelectedIndex = settings.buttonSettings[1]._icon;
+				comboboxButton3Image.SelectedIndex = settings.buttonSettings[2]._icon;
+				comboboxButton4Image.SelectedIndex = settings.buttonSettings[3]._icon;
+			}
 			
             InitializeListOfCameras();
             InitializeTitles();
@@ -544,6 +548,9 @@ namespace HipEye2
                 retVal = false;
             }
 			
+			// Settings loaded with fewer than four button entries get room for all four.
+			if ((settings.buttonSettings == null) || (settings.buttonSettings.Length < 4))
+				settings.buttonSettings = new ButtonSettings[4];
 			settings.buttonSettings[0] = new ButtonSettings(textboxButton1.Text, comboboxButton1.SelectedIndex, 
 				comboboxButton1Image.SelectedIndex, checkboxHangupButton1.IsChecked.Value);
 			settings.buttonSettings[1] = new ButtonSettings(textboxButton2.Text, comboboxButton2.SelectedIndex, 
