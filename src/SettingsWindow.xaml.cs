@@ -431,7 +431,7 @@ namespace HipEye2
                 bool show = (bool) checkBox.IsChecked;
 				bool extcam = (bool) checkBox2.IsChecked;
 
-                cameras.Add( new CameraSettings(addr, name, show, csettings._userName, string.IsNullOrEmpty(csettings._password) ? csettings._password : csettings._password, extcam) );
+                cameras.Add( new CameraSettings(addr, name, show, csettings._userName, csettings._password, extcam) );
             }
 			
             //
