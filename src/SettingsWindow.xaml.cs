@@ -261,12 +261,12 @@ namespace HipEye2
             myCheckbox.Tag = num;
             myCheckbox.ToolTip = "Show this camera in main menu";
 
-			CheckBox myRadioButton = new CheckBox();
-            myRadioButton.IsChecked = cameraSetting._extCamera;
-            myRadioButton.Margin = myThickness;
-            myRadioButton.VerticalAlignment = VerticalAlignment.Center;
-            myRadioButton.Tag = num;
-            myRadioButton.ToolTip = "Enable external camera as default.";
+			CheckBox myCheckboxExtCamera = new CheckBox();
+            myCheckboxExtCamera.IsChecked = cameraSetting._extCamera;
+            myCheckboxExtCamera.Margin = myThickness;
+            myCheckboxExtCamera.VerticalAlignment = VerticalAlignment.Center;
+            myCheckboxExtCamera.Tag = num;
+            myCheckboxExtCamera.ToolTip = "Enable external camera as default.";
 
 			Image myImageLock = new Image();
             myImageLock.Source = ((Image)this.FindResource("rImageUnlock")).Source;
@@ -288,7 +288,7 @@ namespace HipEye2
             sp.Children.Add(tbName);
 			sp.Children.Add(myImageLock);
             sp.Children.Add(myCheckbox);
-			sp.Children.Add(myRadioButton);
+			sp.Children.Add(myCheckboxExtCamera);
             sp.Children.Add(myImageSearch);
             sp.Children.Add(myImageDelete);
 
@@ -424,12 +424,12 @@ namespace HipEye2
                 Image imgLock = s.Children[3] as Image;
                 CameraSettings csettings = (imgLock.DataContext as CameraSettings);
                 CheckBox checkBox = s.Children[4] as CheckBox;
-                CheckBox checkBox2 = s.Children[5] as CheckBox;
+                CheckBox checkBoxExtCamera = s.Children[5] as CheckBox;
 
                 string addr = tbAddress.Text;
                 string name = tbName.Text;
                 bool show = (bool) checkBox.IsChecked;
-				bool extcam = (bool) checkBox2.IsChecked;
+				bool extcam = (bool) checkBoxExtCamera.IsChecked;
 
                 cameras.Add( new CameraSettings(addr, name, show, csettings._userName, csettings._password, extcam) );
             }
