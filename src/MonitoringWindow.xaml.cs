@@ -561,11 +561,10 @@ namespace HipEye2
             Size newFrameSize = _resValidator.GetValidResolution(_settings.slotResolutionX, _settings.slotResolutionY);
             if (newFrameSize != _slotSize )
             {
-                Size prevSize = e.PreviousSize;
                 // The first SizeChanged after layout reports a previous size of zero; skipping it
                 // avoids re-requesting every stream right after the constructor already opened
                 // them at _slotSize. Note _slotSize is then left unchanged for that event.
-                if (prevSize.Height != 0 && e.PreviousSize.Width != 0)
+                if (e.PreviousSize.Height != 0 && e.PreviousSize.Width != 0)
                 {
                     _slotSize = newFrameSize;
                     foreach (HipCamera cam in _hipCameras)
