@@ -248,10 +248,10 @@ namespace HipEye2
         {
             System.Drawing.Rectangle screenArea = Screen.PrimaryScreen.WorkingArea;
 
-            double screenWidth  = Left + this.ActualWidth;
-            double screenHeight = Top + this.ActualHeight;
+            double windowRight  = Left + this.ActualWidth;
+            double windowBottom = Top + this.ActualHeight;
 
-            if(screenWidth > screenArea.Right || screenHeight > screenArea.Bottom)
+            if(windowRight > screenArea.Right || windowBottom > screenArea.Bottom)
                 return true;
             else
                 return false;
