@@ -240,7 +240,7 @@ namespace HipEye2
 
 			using(Graphics gr = Graphics.FromImage(bitmap))
 			{
-				using(Font font = new Font("Arial", (float) 12.0))
+				using(Font font = new Font("Arial", 12f))
 				{
 					gr.DrawString(sb.ToString(), font, Brushes.White, new PointF(0, 40));
 				}
